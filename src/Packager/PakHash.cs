@@ -7,6 +7,6 @@ namespace GalnoNo.Packager
         /// Uppercase hex without separators, the same form Templates.Load builds. It must change
         /// whenever GalnoNo.pak changes.
         /// </summary>
-        public const string Sha256 = "56D55D9D58F86408C595F2967FF323DA9723281AB4F11F848F52D8FD6B533857";
+        public const string Sha256 = "77FFBD00A226EDE947FF173186233D31DB5A52A019F76433BE18CC37AA3D8EC6";
     }
 }

@@ -28,7 +28,7 @@ namespace GalnoNo.Common.Ui
             };
         }
 
-        public static T Row<T>(TableLayoutPanel grid, string label, T control) where T : Control
+        public static T Row<T>(this TableLayoutPanel grid, string label, T control) where T : Control
         {
             // The post-increment returns the old count as this row's index and grows the grid by
             // one row, so rows appear in call order.
@@ -54,7 +54,7 @@ namespace GalnoNo.Common.Ui
             return control;
         }
 
-        public static T Wide<T>(TableLayoutPanel grid, T control) where T : Control
+        public static T Wide<T>(this TableLayoutPanel grid, T control) where T : Control
         {
             int r = grid.RowCount++;
             grid.RowStyles.Add(new RowStyle(SizeType.AutoSize));
@@ -119,10 +119,10 @@ namespace GalnoNo.Common.Ui
             };
         }
 
-        public static TextBox Text(string value = "", bool password = false)
+        public static TextBox Text(string value = "", bool isPassword = false)
         {
             TextBox box = new TextBox { Text = value ?? "", Width = 300 };
-            if (password) box.UseSystemPasswordChar = true;
+            if (isPassword) box.UseSystemPasswordChar = true;
             return box;
         }
 
@@ -214,7 +214,7 @@ namespace GalnoNo.Common.Ui
         }
 
         /// <summary>Text input in brand style. null means "cancelled".</summary>
-        public static string Prompt(IWin32Window owner, string title, string text, string value = "", bool password = false, int lines = 1)
+        public static string Prompt(IWin32Window owner, string title, string text, string value = "", bool secret = false, int lines = 1)
         {
             using (Form dialog = new Form())
             {
@@ -244,10 +244,10 @@ namespace GalnoNo.Common.Ui
                 };
                 layout.Controls.Add(prompt);
 
-                TextBox box = Text(value, password);
+                TextBox box = Text(value, secret);
                 box.Width = 410;
                 // Password prompts stay single-line whatever lines says.
-                if (lines > 1 && !password)
+                if (lines > 1 && !secret)
                 {
                     box.Multiline = true;
                     box.WordWrap = true;
