@@ -43,7 +43,7 @@ namespace GalnoNo.Tests
             config.WipeSecrets();
             var entry = new IssuedEntry { DateUtc = DateTime.UtcNow.ToString("o"), Label = "Ann Lee", VpnUser = "ann.vpn", Mail = "log@example.org" };
             IssuedLog.Add(entry);
-            s.Codes[entry.DateUtc + "|" + entry.Label] = files.InstallCode;
+            s.Codes[Sandbox.CodeKey(entry)] = files.InstallCode;
 
             Assert.Equal(Path.Combine(PackagerSettings.UsersDir, "Ann Lee"), files.Folder);
             Assert.Matches("^[A-Z2-9]{4}-[A-Z2-9]{4}-[A-Z2-9]{4}$", files.InstallCode);

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Reflection;
 using System.Windows.Forms;
 using GalnoNo.Common;
 using GalnoNo.Packager;
@@ -19,11 +18,6 @@ namespace GalnoNo.Tests
                 DateUtc = DateTime.UtcNow.AddMinutes(-minutesAgo).ToString("o"), Label = label,
                 Host = "(set by setup)", VpnUser = label.ToLowerInvariant() + ".vpn", Mail = "log@example.org"
             };
-        }
-
-        static string CodeKey(IssuedEntry e)
-        {
-            return (string)typeof(MainForm).GetMethod("CodeKey", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { e });
         }
 
         [Fact]
@@ -45,7 +39,7 @@ namespace GalnoNo.Tests
             var bob = Entry("Bob", 1);
             IssuedLog.Add(ann);
             IssuedLog.Add(bob);
-            s.Codes[CodeKey(bob)] = "ABCD-EFGH-JKLM";
+            s.Codes[Sandbox.CodeKey(bob)] = "ABCD-EFGH-JKLM";
             s.Notes[IssuedEntry.Key("ann")] = "on vacation";
             s.License.Migrated = true;
 
@@ -73,8 +67,8 @@ namespace GalnoNo.Tests
             Assert.True(LicenseManager.Reserve(s, "Ann").Allowed);
             Assert.True(LicenseManager.Reserve(s, "Bob").Allowed);
             IssuedLog.Add(ann1); IssuedLog.Add(ann2); IssuedLog.Add(bob);
-            s.Codes[CodeKey(ann1)] = "AAAA-AAAA-AAAA";
-            s.Codes[CodeKey(ann2)] = "BBBB-BBBB-BBBB";
+            s.Codes[Sandbox.CodeKey(ann1)] = "AAAA-AAAA-AAAA";
+            s.Codes[Sandbox.CodeKey(ann2)] = "BBBB-BBBB-BBBB";
             s.Notes[IssuedEntry.Key("Ann")] = "auditor";
 
             using (var form = new MainForm(s, Sandbox.Master))
@@ -82,8 +76,8 @@ namespace GalnoNo.Tests
                 // Not her last entry: the seat, the other code and the note stay.
                 Sandbox.Call(form, "DeleteEntry", ann1);
                 Assert.True(LicenseManager.HoldsSeat(s, "Ann"));
-                Assert.False(s.Codes.ContainsKey(CodeKey(ann1)));
-                Assert.True(s.Codes.ContainsKey(CodeKey(ann2)));
+                Assert.False(s.Codes.ContainsKey(Sandbox.CodeKey(ann1)));
+                Assert.True(s.Codes.ContainsKey(Sandbox.CodeKey(ann2)));
                 Assert.True(s.Notes.ContainsKey(IssuedEntry.Key("Ann")));
 
                 Sandbox.Call(form, "DeleteEntry", ann2);

@@ -45,6 +45,12 @@ namespace GalnoNo.Tests
             return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
         }
 
+        /// <summary>MainForm's key of an entry's install code in the settings.</summary>
+        public static string CodeKey(IssuedEntry e)
+        {
+            return (string)typeof(MainForm).GetMethod("CodeKey", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { e });
+        }
+
         public static object Call(object o, string name, params object[] args)
         {
             return o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(o, args);

@@ -27,6 +27,7 @@ namespace GalnoNo.Common.Licensing
 
         public static LicenseData Parse(string key, out string why)
         {
+            string damaged = L.T("Ключ повреждён или скопирован не полностью.", "The key is damaged or was not copied completely.");
             why = null;
             string[] parts = Normalize(key).Split('.');
             byte[] json, sig;
@@ -36,22 +37,14 @@ namespace GalnoNo.Common.Licensing
                 json = Convert.FromBase64String(parts[0]);
                 sig = Convert.FromBase64String(parts[1]);
             }
-            catch (FormatException)
-            {
-                why = L.T("Ключ повреждён или скопирован не полностью.", "The key is damaged or was not copied completely.");
-                return null;
-            }
+            catch (FormatException) { why = damaged; return null; }
             if (!Verify(LicenseConfig.PublicKey, json, sig))
             {
                 why = L.T("Ключ не подлинный: подпись не сходится.", "The key is not genuine: the signature does not match.");
                 return null;
             }
             try { return Json.FromBytes<LicenseData>(json); }
-            catch
-            {
-                why = L.T("Ключ повреждён или скопирован не полностью.", "The key is damaged or was not copied completely.");
-                return null;
-            }
+            catch { why = damaged; return null; }
         }
 
         /// <summary>The seat sent to the server: HMAC of the label key under the licence key.</summary>
