@@ -167,7 +167,7 @@ namespace GalnoNo.Packager
 			Cursor = Cursors.WaitCursor;
 			// Loading runs off the UI thread. The continuation uses the UI context, so it can
 			// touch controls and DialogResult. Only BadPasswordException becomes null and counts
-			// as a failed attempt.
+			// as a failed attempt; any other error is shown and the button is enabled again.
 			System.Threading.Tasks.Task.Run(() =>
 			{
 				try { return PackagerSettings.Load(pwd); }
@@ -175,6 +175,7 @@ namespace GalnoNo.Packager
 			}).ContinueWith(t =>
 			{
 				Cursor = Cursors.Default;
+				if (t.IsFaulted) { _ok.Enabled = true; Ui.Error(this, t.Exception.GetBaseException().Message); return; }
 				if (t.Result == null)
 				{
 					// Fail must come before UpdateLock so that the new wait is already displayed.

@@ -467,7 +467,7 @@ namespace GalnoNo.Packager
             }
 
             try { IssuedLog.Remove(entry); }
-            catch (Exception ex) { Ui.Ui.Error(this, ex.Message); }
+            catch (Exception ex) { Ui.Ui.Error(this, ex.Message); return; }
 
             // The code is removed for this entry alone, by date and label. The note belongs to the
             // employee, so it goes only together with their last entry.
@@ -747,10 +747,10 @@ namespace GalnoNo.Packager
                 if (notes.Count == 0) return;
                 foreach (var n in notes)
                     if (!_s.Notes.ContainsKey(n.Key)) _s.Notes[n.Key] = n.Value;
-                SaveSettings(false);
+                if (!SaveSettings(false)) return;
                 // Notes are saved into the settings before they are stripped from the log. If
-                // anything throws before this call, the log keeps its notes and the move runs
-                // again on the next start.
+                // the save fails or anything throws before this call, the log keeps its notes
+                // and the move runs again on the next start.
                 IssuedLog.StripNotes();
             }
             catch { }

@@ -103,6 +103,16 @@ namespace GalnoNo.Tests
             IssuedLog.Add(ann); IssuedLog.Add(ann2); IssuedLog.Add(bob);
             var s = new PackagerSettings();
 
+            // While the settings cannot be saved, the notes stay in the log.
+            string blocked = Path.Combine(AppInfo.AppDataDir, "packager.dat.tmp");
+            Directory.CreateDirectory(blocked);
+            try
+            {
+                using (new MainForm(new PackagerSettings(), Sandbox.Master)) { }
+                Assert.Contains(IssuedLog.Load(), e => e.Note == "newest note");
+            }
+            finally { Directory.Delete(blocked); }
+
             using (new MainForm(s, Sandbox.Master)) { }
 
             Assert.Equal("newest note", s.Notes[IssuedEntry.Key("Ann")]);

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Threading;
+using System.Windows.Forms;
 using GalnoNo.Common;
 using GalnoNo.Common.Crypto;
 using GalnoNo.Packager;
@@ -22,6 +24,35 @@ namespace GalnoNo.Tests
             Assert.True(PackagerSettings.Exists);
             Assert.False(PackagerSettings.IsLegacy);
             Assert.Equal("vpn.example.org", PackagerSettings.Load(Sandbox.Master).VpnServer);
+
+            // A file that opens but holds no settings: sign-in shows the error and the button
+            // works again.
+            File.WriteAllBytes(Path.Combine(AppInfo.AppDataDir, "packager.dat"), Dpapi.ProtectUser(
+                Container.Encrypt(PackagerSettings.Magic, System.Text.Encoding.UTF8.GetBytes("not json"), Sandbox.Master, 1000)));
+            var context = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            try
+            {
+                using (var login = new LoginForm())
+                using (var closer = new System.Windows.Forms.Timer { Interval = 100 })
+                {
+                    bool shown = false;
+                    closer.Tick += (o, e) =>
+                    {
+                        foreach (Form f in Application.OpenForms)
+                            if (f != login) { shown = true; f.Close(); return; }
+                    };
+                    closer.Start();
+                    Sandbox.Field<TextBox>(login, "_pass").Text = Sandbox.Master;
+                    Sandbox.Call(login, "Submit");
+                    var ok = Sandbox.Field<Button>(login, "_ok");
+                    for (int i = 0; i < 500 && !(shown && ok.Enabled); i++) { Application.DoEvents(); Thread.Sleep(20); }
+                    Assert.True(shown);
+                    Assert.True(ok.Enabled);
+                    Assert.Null(login.Settings);
+                }
+            }
+            finally { SynchronizationContext.SetSynchronizationContext(context); }
         }
 
         [Fact]
