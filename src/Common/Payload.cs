@@ -50,16 +50,16 @@ namespace GalnoNo.Common
 
         public static byte[] Read(string exePath, string tag)
         {
-            byte[] admin;
+            byte[] info;
             // The info block is dropped; only the data after it is returned.
-            return SplitInfo(ReadRaw(exePath, tag), out admin);
+            return SplitInfo(ReadRaw(exePath, tag), out info);
         }
 
         public static byte[] ReadSelfInfo(string tag)
         {
-            byte[] admin;
-            SplitInfo(ReadRaw(AppInfo.ExePath, tag), out admin);
-            return admin;
+            byte[] info;
+            SplitInfo(ReadRaw(AppInfo.ExePath, tag), out info);
+            return info;
         }
 
         public static byte[] WithInfo(byte[] info, byte[] data)

@@ -105,7 +105,7 @@ namespace GalnoNo.Common
             // Same rule as L.Set. L.Ru itself is left unchanged, so the new language takes effect
             // only after a restart. A theme change never asks for one.
             bool newRu = (lang == "ru") || (lang != "en" && L.SystemRu);
-            bool restart = !(oldRu == newRu);
+            bool restart = oldRu != newRu;
             Lang = lang;
             Theme = theme;
             try { File.WriteAllBytes(FilePath, Json.ToBytes(new Stored { Lang = lang, Theme = theme })); }

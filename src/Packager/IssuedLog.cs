@@ -5,7 +5,7 @@ using System.Text;
 
 namespace GalnoNo.Packager
 {
-    /// <summary>Журнал выданных через упаковщик соединений (JSONL в %AppData%\GalnoNoPackager\issued.jsonl).</summary>
+    /// <summary>Журнал выданных через упаковщик соединений (JSONL в %AppData%\GalnoNo\issued.jsonl).</summary>
     public static class IssuedLog
     {
         /// <summary>

@@ -427,15 +427,15 @@ namespace GalnoNo.Packager
                 DeleteEntry(entry);
             };
 
-            var note2 = Ui.Ui.Hint(L.T(
+            var hint = Ui.Ui.Hint(L.T(
                 "Здесь видно, кому что выдано и какую VPN-учётку отключать на шлюзе при увольнении. Секреты не хранятся; заметки — под мастер-паролем.",
-                "Shows who was given access and which VPN account to disable on the gateway. No secrets are stored; notes are kept under the master password.")); note2.Dock = DockStyle.Top; note2.Margin = new Padding(3, 0, 3, 8);
+                "Shows who was given access and which VPN account to disable on the gateway. No secrets are stored; notes are kept under the master password.")); hint.Dock = DockStyle.Top; hint.Margin = new Padding(3, 0, 3, 8);
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, Padding = new Padding(0, 8, 0, 0) };
             buttons.Controls.Add(note);
             buttons.Controls.Add(delete);
 
             var wrap = new Panel { Dock = DockStyle.Fill, Padding = new Padding(14, 4, 14, 12) };
-            var card = Ui.Ui.FillCard(note2, _issued);
+            var card = Ui.Ui.FillCard(hint, _issued);
             wrap.Controls.Add(card);
             wrap.Controls.Add(buttons);
             return wrap;

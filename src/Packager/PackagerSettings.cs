@@ -110,8 +110,8 @@ namespace GalnoNo.Packager
             byte[] json = Json.ToBytes(this);
             try
             {
-                byte[] encry = Container.Encrypt(Magic, json, masterPassword, 600000);
-                byte[] dpapi = Dpapi.ProtectUser(encry);
+                byte[] encrypted = Container.Encrypt(Magic, json, masterPassword, 600000);
+                byte[] dpapi = Dpapi.ProtectUser(encrypted);
                 // Writing to a temporary file first means a failed write leaves the previous
                 // packager.dat untouched.
                 string tmp = FilePath + ".tmp";
