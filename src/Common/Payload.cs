@@ -171,12 +171,12 @@ namespace GalnoNo.Common
         {
             // Only one trailer layer is removed, and only for the two known tags. With 100 000
             // bytes and a stored length of 2 000, the exe part is 97 984 bytes.
-            if (exe.Length < 16) return exe.Length;
+            if (exe.Length < TrailerSize) return exe.Length;
             string end = System.Text.Encoding.ASCII.GetString(exe, exe.Length - 8, 8);
             if (end != ClientTag && end != ServerTag) return exe.Length;
-            long len = BitConverter.ToInt64(exe, exe.Length - 16);
-            if (len <= 0 || len > exe.Length - 16) return exe.Length;
-            return exe.Length - 16 - len;
+            long len = BitConverter.ToInt64(exe, exe.Length - TrailerSize);
+            if (len <= 0 || len > exe.Length - TrailerSize) return exe.Length;
+            return exe.Length - TrailerSize - len;
         }
 
         static void ReadExactly(Stream s, byte[] buf)

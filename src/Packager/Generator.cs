@@ -78,7 +78,7 @@ namespace GalnoNo.Packager
             for (int i = 0; i < rnd.Length; i++)
             {
                 if (i > 0 && i % 4 == 0) sb.Append('-');
-                sb.Append(CodeLetters[rnd[i] % 32]);
+                sb.Append(CodeLetters[rnd[i] % CodeLetters.Length]);
             }
             SecureBytes.Wipe(rnd);
             return sb.ToString();

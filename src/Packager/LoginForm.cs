@@ -122,10 +122,10 @@ namespace GalnoNo.Packager
 				var f = LoginGuard.Failures;
 				// Only counts from 1 to 9 are shown. At zero, or from ten on, the status keeps its
 				// previous text.
-				if (f > 0 && f < 10)
+				if (f > 0 && f < LoginGuard.MaxFailures)
 				{
 					_status.ForeColor = Brand.Muted.Fore();
-					_status.Text = L.F("Неверных попыток: {0} из {1}.", "Wrong attempts: {0} of {1}.", f, 10);
+					_status.Text = L.F("Неверных попыток: {0} из {1}.", "Wrong attempts: {0} of {1}.", f, LoginGuard.MaxFailures);
 				}
 			}
 		}

@@ -375,10 +375,10 @@ namespace GalnoNo.Packager
             // opened with.
             if (cur != _master) { Ui.Ui.Warn(this, L.T("Неверный пароль.", "Wrong password.")); return; }
 
-            var next = Ui.Ui.Prompt(this, L.T("Мастер-пароль", "Master password"), L.F("Новый мастер-пароль (не короче {0} символов):", "New master password (at least {0} characters):", 8), "", secret: true);
+            var next = Ui.Ui.Prompt(this, L.T("Мастер-пароль", "Master password"), L.F("Новый мастер-пароль (не короче {0} символов):", "New master password (at least {0} characters):", LoginForm.MinLength), "", secret: true);
             if (next == null) return;
-            // The minimum of eight matches the figure shown in the prompt text.
-            if (next.Length < 8) { Ui.Ui.Warn(this, L.T("Слишком короткий пароль.", "The password is too short.")); return; }
+            // The minimum is the same LoginForm.MinLength that the prompt text shows.
+            if (next.Length < LoginForm.MinLength) { Ui.Ui.Warn(this, L.T("Слишком короткий пароль.", "The password is too short.")); return; }
             var repeat = Ui.Ui.Prompt(this, L.T("Мастер-пароль", "Master password"), L.T("Повторите новый пароль:", "Repeat the new password:"), "", secret: true);
             // A cancelled repeat prompt gives null, which never equals the new password, so it is
             // reported as a mismatch.
@@ -519,7 +519,7 @@ namespace GalnoNo.Packager
             g.Wide(activate);
             g.Wide(Ui.Ui.Hint(L.F("Бесплатно — {0} соединения, без интернета. Больше — по ключам: ключи складываются, у каждого свои места и свой срок; докупленный ключ просто добавляется к имеющимся. Места считает сервер активации на galririo.ru (уходят только ключ и обезличенный номер места, имена сотрудников не передаются). Без связи можно выдать ещё {1}, они засчитаются при следующей связи. Повторная выдача тому же сотруднику место не расходует. Освободить место (удалить сотрудника) можно раз в {2} дней. Когда срок ключа выходит, выданные по нему соединения продолжают работать, а новые выдаются по действующим ключам.",
                                   "Free — {0} connections, no internet needed. More — with keys: keys add up, each with its own seats and term; a key bought later is simply added to the existing ones. Seats are counted by the activation server at galririo.ru (only the key and an anonymous seat number are sent, never employee names). Without a connection {1} more can be issued; they are counted next time. Re-issuing to the same employee does not use a seat. A seat can be freed (by deleting the employee) once every {2} days. When a key expires, connections issued with it keep working, and new ones are issued from the valid keys.",
-                                  2, 2, 14)));
+                                  Licensing.LicenseConfig.FreeSeats, Licensing.LicenseConfig.GraceSeats, Licensing.LicenseConfig.ReleaseDays)));
             g.Wide(Brand.Link(L.T("Купить или докупить лицензию — galririo.ru", "Buy a license or more seats — galririo.ru"), () => Brand.OpenUrl("https://galririo.ru")));
 
             return Page(L.T("Лицензия", "License"), g);
@@ -539,9 +539,9 @@ namespace GalnoNo.Packager
 
             if (!LicenseManager.Licensed(_s))
             {
-                // The 2 is the free allowance and matches the first figure in the hint under the
-                // key field.
-                _licSeats.Text = L.F("занято {0} из {1} (бесплатная версия)", "{0} of {1} used (free version)", LicenseManager.Used(_s), 2);
+                // The free allowance, the same figure as the first one in the hint under the key
+                // field.
+                _licSeats.Text = L.F("занято {0} из {1} (бесплатная версия)", "{0} of {1} used (free version)", LicenseManager.Used(_s), Licensing.LicenseConfig.FreeSeats);
                 // Without a valid license, the owner shown is taken from the last key in the list,
                 // if there is one.
                 _licOwner.Text = keys.Count > 0 ? keys[keys.Count - 1].Data.Owner : "—";
