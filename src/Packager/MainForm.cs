@@ -204,7 +204,7 @@ namespace GalnoNo.Packager
             g.Wide(Ui.Ui.Section(L.T("VPN-шлюз", "VPN gateway")));
             _vpnProto = g.Row(L.T("Протокол", "Protocol"), new Segmented(
                 _s.VpnProtocol,
-                new[] { "l2tp", "ikev2", "sstp" },
+                new[] { VpnProtocol.L2tp, VpnProtocol.Ikev2, VpnProtocol.Sstp },
                 new[] { "L2TP/IPsec", "IKEv2", "SSTP" }));
             _vpnProto.Anchor = AnchorStyles.Left;
             _vpnServer = g.Row(L.T("Адрес шлюза", "Gateway address"), Ui.Ui.Text(_s.VpnServer));
@@ -215,7 +215,7 @@ namespace GalnoNo.Packager
             var protoHint = g.Wide(Ui.Ui.Hint(""));
             Action protoChanged = () =>
             {
-                var l2tp = _vpnProto.Value == "l2tp";
+                var l2tp = _vpnProto.Value == VpnProtocol.L2tp;
                 // PSK only means anything for L2TP.
                 pskBox.Visible = l2tp;
                 if (pskLabel != null) pskLabel.Visible = l2tp;
@@ -223,7 +223,7 @@ namespace GalnoNo.Packager
                 protoHint.Text = l2tp
                     ? L.T("L2TP/IPsec с общим ключом — самый совместимый вариант.",
                           "L2TP/IPsec with a pre-shared key is the most compatible option.")
-                    : (_vpnProto.Value == "ikev2"
+                    : (_vpnProto.Value == VpnProtocol.Ikev2
                         ? L.T("IKEv2 — быстрый, сам переподключается при обрывах. ",
                               "IKEv2 is fast and reconnects by itself after drops. ")
                         : L.T("SSTP идёт через порт 443, как сайт, — проходит почти через любые сети. ",
@@ -309,10 +309,10 @@ namespace GalnoNo.Packager
 
             g.Wide(Ui.Ui.Section(L.T("Упаковщик", "Packager")));
             var myTheme = g.Row(L.T("Тема", "Theme"), new Segmented(UiPrefs.Theme,
-                new[] { "auto", "light", "dark" },
+                new[] { UiPrefs.Auto, "light", "dark" },
                 new[] { L.T("Как в Windows", "As in Windows"), L.T("Светлая", "Light"), L.T("Тёмная", "Dark") }));
             var myLang = g.Row(L.T("Язык", "Language"), new Segmented(UiPrefs.Lang,
-                new[] { "auto", "ru", "en" },
+                new[] { UiPrefs.Auto, "ru", "en" },
                 new[] { L.T("Как в Windows", "As in Windows"), "Русский", "English" }));
             myTheme.Anchor = myLang.Anchor = AnchorStyles.Left;
 
@@ -337,10 +337,10 @@ namespace GalnoNo.Packager
             // packager's own look is in the group above.
             g.Wide(Ui.Ui.Section(L.T("Программы для сотрудников", "Employee programs")));
             _empTheme = g.Row(L.T("Тема", "Theme"), new Segmented(_s.EmployeeTheme,
-                new[] { "auto", "light", "dark" },
+                new[] { UiPrefs.Auto, "light", "dark" },
                 new[] { L.T("Как в Windows", "As in Windows"), L.T("Светлая", "Light"), L.T("Тёмная", "Dark") }));
             _empLang = g.Row(L.T("Язык", "Language"), new Segmented(_s.EmployeeLang,
-                new[] { "auto", "ru", "en" },
+                new[] { UiPrefs.Auto, "ru", "en" },
                 new[] { L.T("Как в Windows", "As in Windows"), "Русский", "English" }));
             _empTheme.Anchor = _empLang.Anchor = AnchorStyles.Left;
             g.Wide(Ui.Ui.Hint(L.T("С какими темой и языком сервер и клиент запустятся у сотрудника. Сотрудник может поменять это у себя в «Настройках».",
@@ -907,8 +907,8 @@ namespace GalnoNo.Packager
             {
                 Ui = new PublicInfo
                 {
-                    Lang = _s.EmployeeLang == "auto" ? null : _s.EmployeeLang,
-                    Theme = _s.EmployeeTheme == "auto" ? null : _s.EmployeeTheme,
+                    Lang = _s.EmployeeLang == UiPrefs.Auto ? null : _s.EmployeeLang,
+                    Theme = _s.EmployeeTheme == UiPrefs.Auto ? null : _s.EmployeeTheme,
                     // Shown in the client's "About" window.
                     Owner = LicenseOwner
                 },
@@ -926,7 +926,7 @@ namespace GalnoNo.Packager
                         Psk = VpnProtocol.NeedsPsk(_s.VpnProtocol) ? _s.Psk : null,
                         User = _vpnUser.Text.Trim(), Password = _vpnPass.Text,
                         // The default protocol is omitted.
-                        Protocol = _s.VpnProtocol == "l2tp" ? null : _s.VpnProtocol
+                        Protocol = _s.VpnProtocol == VpnProtocol.L2tp ? null : _s.VpnProtocol
                     },
                     Rdp = new RdpSettings
                     {

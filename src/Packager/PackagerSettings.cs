@@ -19,10 +19,10 @@ namespace GalnoNo.Packager
         [DataMember(Name = "psk")] public string Psk = "";
         [DataMember(Name = "vpnSources")] public string VpnSources = "";
         [DataMember(Name = "smtp")] public MailSettings Smtp = new MailSettings();
-        [DataMember(Name = "vpnProtocol")] public string VpnProtocol = "l2tp";
+        [DataMember(Name = "vpnProtocol")] public string VpnProtocol = GalnoNo.Common.Models.VpnProtocol.L2tp;
 
-        [DataMember(Name = "employeeLang")] public string EmployeeLang = "auto";
-        [DataMember(Name = "employeeTheme")] public string EmployeeTheme = "auto";
+        [DataMember(Name = "employeeLang")] public string EmployeeLang = UiPrefs.Auto;
+        [DataMember(Name = "employeeTheme")] public string EmployeeTheme = UiPrefs.Auto;
 
         [DataMember(Name = "license")] public LicenseState License = new LicenseState();
 
@@ -41,8 +41,8 @@ namespace GalnoNo.Packager
             if (Notes == null) Notes = new Dictionary<string, string>();
             if (Codes == null) Codes = new Dictionary<string, string>();
             VpnProtocol = GalnoNo.Common.Models.VpnProtocol.Norm(VpnProtocol);
-            if (EmployeeLang == null) EmployeeLang = "auto";
-            if (EmployeeTheme == null) EmployeeTheme = "auto";
+            if (EmployeeLang == null) EmployeeLang = UiPrefs.Auto;
+            if (EmployeeTheme == null) EmployeeTheme = UiPrefs.Auto;
         }
 
         /// <summary>

@@ -38,8 +38,8 @@ namespace GalnoNo.Common.Ui
             body.Controls.Add(new Label { Text = L.T("Удалённый доступ к рабочему компьютеру через VPN и RDP —\nбез ручной настройки.",
                                                      "Remote access to a work computer over VPN and RDP —\nwith no manual setup."),
                                           AutoSize = true, Margin = new Padding(3, 6, 3, 10) });
-            body.Controls.Add(new Label { Text = "© 2026 Valdavik", AutoSize = true });
-            body.Controls.Add(Brand.Link("galririo.example", delegate { Brand.OpenUrl("https://galririo.example"); }));
+            body.Controls.Add(new Label { Text = "© " + AppInfo.Year + " " + AppInfo.Author, AutoSize = true });
+            body.Controls.Add(Brand.Link(AppInfo.SiteName, delegate { Brand.OpenUrl(AppInfo.Site); }));
             // An explicit licenseLine overrides the line derived from the embedded owner.
             body.Controls.Add(new Label { Text = licenseLine ?? LicenseLine(UiPrefs.Owner),
                                           AutoSize = true, ForeColor = Brand.Muted, Margin = new Padding(3, 10, 3, 3) });
@@ -97,7 +97,7 @@ namespace GalnoNo.Common.Ui
             string src;
             using (var s = Brand.Resource("LICENSE.md"))
             {
-                if (s == null) return "© 2026 Valdavik, https://galririo.example";
+                if (s == null) return "© " + AppInfo.Year + " " + AppInfo.Author + ", " + AppInfo.Site;
                 using (var r = new StreamReader(s, Encoding.UTF8)) src = r.ReadToEnd();
             }
 
